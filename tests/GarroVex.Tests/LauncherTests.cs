@@ -1,0 +1,108 @@
+namespace GarroVex.Tests
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
+    using Xunit;
+
+    // Runs the built launcher in a game folder of its own, against the patch server stand-in on a web root of its own.
+    public class LauncherTests : IDisposable
+    {
+        private const string Enabled = "document.getElementById(\"launch\").disabled = false";
+        private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private readonly string game, patch;
+        private readonly StringBuilder errors = new StringBuilder();
+        private readonly int port;
+        private Process server, launcher;
+
+        public LauncherTests()
+        {
+            game = Directory.CreateDirectory(Path.Combine(temp, "game")).FullName;
+            patch = Directory.CreateDirectory(Path.Combine(temp, "web", "patch")).FullName;
+            string repo = bin;
+            while (!File.Exists(Path.Combine(repo, "stubs", "patch_server.py")))
+            {
+                repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            }
+            File.Copy(Path.Combine(repo, "patch", "launcher2.html"), Path.Combine(patch, "launcher2.html"));
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server = Start("python3", "\"" + Path.Combine(repo, "stubs", "patch_server.py") + "\" \"" + Path.Combine(temp, "web") + "\" " + port, temp);
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    break;
+                }
+                catch (SocketException) when (i < 100)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        private Process Start(string file, string arguments, string folder)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + port;
+            Process process = Process.Start(info);
+            process.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        // Runs the launcher and returns what it printed up to the first line that ends it (or to its end).
+        private string Run(string pTxt, params string[] endLines)
+        {
+            File.WriteAllText(Path.Combine(patch, "p.txt"), pTxt);
+            launcher = Start("mono", "\"" + Path.Combine(bin, "GarroVex.exe") + "\"", game);
+            return Read(endLines);
+        }
+
+        private string Read(params string[] endLines)
+        {
+            StringBuilder output = new StringBuilder();
+            while (true)
+            {
+                var line = launcher.StandardOutput.ReadLineAsync();
+                Assert.True(line.Wait(60000), "the launcher printed nothing for a minute:\n" + output);
+                if (line.Result == null || Array.IndexOf(endLines, line.Result) >= 0)
+                {
+                    return output.Append(line.Result).ToString();
+                }
+                output.AppendLine(line.Result);
+            }
+        }
+
+        [Fact]
+        public void StartShowsTheVersionAndFindsItUpToDate()
+        {
+            File.WriteAllBytes(Path.Combine(game, "version.dat"), BitConverter.GetBytes(2u));
+            string output = Run("2 127.0.0.1", Enabled);
+            Assert.Matches("(?s)\"Current version: 2\".*\"Checking for updates..\".*\"Fully up to date!..\"", output);
+            Assert.EndsWith(Enabled, output);
+            Assert.Contains("\"GET http://patches.example/patch/launcher2.html HTTP/1.1\" 200", errors.ToString());
+        }
+
+        public void Dispose()
+        {
+            foreach (Process process in new[] { launcher, server })
+            {
+                if (process != null && !process.HasExited)
+                {
+                    process.Kill();
+                }
+            }
+            Directory.Delete(temp, true);
+        }
+    }
+}
