@@ -192,7 +192,7 @@ namespace GarroVex
                     lastUpdated++;
                     this.Invoke(new MethodInvoker(delegate
                     {
-                        webView.ExecuteJavascript("document.getElementById(\"version\").innerHTML = \"" + "Current version: " + (lastUpdated - 1) .ToString() + "\"");
+                        webView.ExecuteJavascript("document.getElementById(\"version\").innerHTML = \"" + "Current version: " + lastUpdated.ToString() + "\"");
                     }));
                 }
 

@@ -6,6 +6,7 @@ cd "$(dirname "$0")/.."
 root=$(realpath "${1:-.}")
 port=${PORT:-8642}
 dotnet build src -o game -v q -nologo
+dotnet build stubs/Client -o game -v q -nologo
 python3 stubs/patch_server.py "$root" "$port" &
 srv=$!
 trap 'kill $srv' EXIT

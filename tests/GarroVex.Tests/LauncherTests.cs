@@ -3,6 +3,7 @@ namespace GarroVex.Tests
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.IO.Compression;
     using System.Net;
     using System.Net.Sockets;
     using System.Text;
@@ -13,6 +14,7 @@ namespace GarroVex.Tests
     public class LauncherTests : IDisposable
     {
         private const string Enabled = "document.getElementById(\"launch\").disabled = false";
+        private const string Failed = "document.getElementById(\"status\").innerHTML = \"Update failed...\"";
         private static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly string game, patch;
@@ -91,6 +93,53 @@ namespace GarroVex.Tests
             Assert.Matches("(?s)\"Current version: 2\".*\"Checking for updates..\".*\"Fully up to date!..\"", output);
             Assert.EndsWith(Enabled, output);
             Assert.Contains("\"GET http://patches.example/patch/launcher2.html HTTP/1.1\" 200", errors.ToString());
+        }
+
+        [Fact]
+        public void UpdateAppliesEachPatchInTurn()
+        {
+            File.WriteAllText(Path.Combine(game, "a.txt"), "0");
+            Zip("0_to_1", "a.txt", "1", "sub/b.txt", "1");
+            Zip("1_to_2", "sub/b.txt", "2", "c.txt", "2");
+            string output = Run("2 127.0.0.1\r\n", Enabled, Failed);
+            Assert.Matches("(?s)\"Downloading patch: 0 to 1...\".*\"Current version: 1\".*\"Downloading patch: 1 to 2...\".*\"Update successful!\".*\"Current version: 2\"", output);
+            Assert.EndsWith(Enabled, output);
+            Assert.Equal(2u, BitConverter.ToUInt32(File.ReadAllBytes(Path.Combine(game, "version.dat")), 0));
+            Assert.Equal("1", File.ReadAllText(Path.Combine(game, "a.txt")));
+            Assert.Equal("2", File.ReadAllText(Path.Combine(game, "sub", "b.txt")));
+            Assert.Equal("2", File.ReadAllText(Path.Combine(game, "c.txt")));
+            Assert.Empty(Directory.GetFileSystemEntries(game, "*_to_*"));
+        }
+
+        [Fact]
+        public void UpdateFailsWhenAPatchIsMissing()
+        {
+            string output = Run("1 127.0.0.1", Enabled, Failed);
+            Assert.EndsWith(Failed, output);
+            Assert.DoesNotContain(Enabled, output);
+            Assert.False(File.Exists(Path.Combine(game, "version.dat")));
+        }
+
+        [Fact]
+        public void LaunchStartsTheClientWithTheServerHostAndEnds()
+        {
+            File.Copy(Path.Combine(bin, "Client.exe"), Path.Combine(game, "Client.exe"));
+            Run("0 127.0.0.1\r\n", Enabled);
+            Process.Start("bash", "-c \"eval $(xdotool search --name ^GarroVex$ getwindowgeometry --shell); xdotool mousemove --window $WINDOW 100 $((HEIGHT-8)) click 1\"").WaitForExit();
+            string output = Read();
+            Assert.True(launcher.WaitForExit(10000));
+            Assert.Equal("code:1622 ver:200 logip:127.0.0.1 logport:11000 chatip:127.0.0.1 chatport:8002 setting:file://data/features.xml=Regular, Japan", output.Trim());
+        }
+
+        private void Zip(string name, params string[] files)
+        {
+            string folder = Path.Combine(temp, name);
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, files[i])));
+                File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
+            }
+            ZipFile.CreateFromDirectory(folder, Path.Combine(patch, name + ".zip"));
         }
 
         public void Dispose()
