@@ -2,8 +2,8 @@
 # The start command: builds GarroVex into game/, serves WEB_ROOT (default: this repository, so /patch/ is patch/)
 # with the patch server stand-in, and runs the launcher in game/. Usage: stubs/start.sh [WEB_ROOT]
 set -eu
+root=$(realpath "${1:-$(dirname "$0")/..}")
 cd "$(dirname "$0")/.."
-root=$(realpath "${1:-.}")
 port=${PORT:-8642}
 dotnet build src -o game -v q -nologo
 dotnet build stubs/Client -o game -v q -nologo
