@@ -144,7 +144,11 @@ namespace GarroVex
 
             localVersion = GetMabiVer();
 
-            String online = new WebClient().DownloadString("http://patches.example/patch/p.txt");
+            String online;
+            using (WebClient webClient = new WebClient())
+            {
+                online = webClient.DownloadString("http://patches.example/patch/p.txt");
+            }
             String[] tokens = online.Split(' ');
             String fileVer = tokens[0];
             server = tokens[1];
@@ -175,6 +179,7 @@ namespace GarroVex
                         try
                         {
                             webClient.DownloadFile(http, loc);
+                            if (Directory.Exists(Directory.GetCurrentDirectory() + "\\" + lastUpdated.ToString() + "_to_" + nextVersion.ToString())) Directory.Delete(Directory.GetCurrentDirectory() + "\\" + lastUpdated.ToString() + "_to_" + nextVersion.ToString(), true);
                             ZipFile.ExtractToDirectory(loc, Directory.GetCurrentDirectory() + "\\" + lastUpdated.ToString() + "_to_" + nextVersion.ToString());
                             File.Delete(loc);
                             CopyDirectory(Directory.GetCurrentDirectory() + "\\" + lastUpdated.ToString() + "_to_" + nextVersion.ToString(), Directory.GetCurrentDirectory(), true);
@@ -190,6 +195,7 @@ namespace GarroVex
                         }
                     }
                     lastUpdated++;
+                    File.WriteAllBytes("version.dat", BitConverter.GetBytes(lastUpdated));
                     this.Invoke(new MethodInvoker(delegate
                     {
                         webView.ExecuteJavascript("document.getElementById(\"version\").innerHTML = \"" + "Current version: " + lastUpdated.ToString() + "\"");
@@ -210,6 +216,14 @@ namespace GarroVex
             {
                 this.Invoke(new MethodInvoker(() => webView.ExecuteJavascript("document.getElementById(\"status\").innerHTML = \"" + "Fully up to date!.." + "\"")));
                 this.Invoke(new MethodInvoker(() => webView.ExecuteJavascript("document.getElementById(\"launch\").disabled = false")));
+            }
+        }
+
+        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                webView.ExecuteJavascript("document.getElementById(\"status\").innerHTML = \"" + "Update failed..." + "\"");
             }
         }
 
@@ -248,6 +262,7 @@ namespace GarroVex
             // backgroundWorker1
             // 
             this.backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
+            this.backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorker1_RunWorkerCompleted);
             // 
             // Form1
             // 

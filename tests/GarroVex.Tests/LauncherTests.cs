@@ -99,6 +99,7 @@ namespace GarroVex.Tests
         public void UpdateAppliesEachPatchInTurn()
         {
             File.WriteAllText(Path.Combine(game, "a.txt"), "0");
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(game, "0_to_1")).FullName, "a.txt"), "0"); // left by an update that stopped
             Zip("0_to_1", "a.txt", "1", "sub/b.txt", "1");
             Zip("1_to_2", "sub/b.txt", "2", "c.txt", "2");
             string output = Run("2 127.0.0.1\r\n", Enabled, Failed);
@@ -111,10 +112,12 @@ namespace GarroVex.Tests
             Assert.Empty(Directory.GetFileSystemEntries(game, "*_to_*"));
         }
 
-        [Fact]
-        public void UpdateFailsWhenAPatchIsMissing()
+        [Theory]
+        [InlineData("1 127.0.0.1")] // 0_to_1.zip is missing
+        [InlineData("1")] // p.txt names no host
+        public void UpdateFailsWhenAPatchIsMissingOrPTxtIsMalformed(string pTxt)
         {
-            string output = Run("1 127.0.0.1", Enabled, Failed);
+            string output = Run(pTxt, Enabled, Failed);
             Assert.EndsWith(Failed, output);
             Assert.DoesNotContain(Enabled, output);
             Assert.False(File.Exists(Path.Combine(game, "version.dat")));
