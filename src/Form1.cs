@@ -59,14 +59,12 @@ namespace GarroVex
             if (File.Exists(filename))
             {
                 byte[] bytes = File.ReadAllBytes(filename);
-                uint val = BitConverter.ToUInt32(bytes, 0);
-                return val;
+                return BitConverter.ToUInt32(bytes, 0);
             }
             else if (File.Exists(path + "\\" + filename))
             {
                 byte[] bytes = File.ReadAllBytes(path + "\\" + filename);
-                uint val = BitConverter.ToUInt32(bytes, 0);
-                return val;
+                return BitConverter.ToUInt32(bytes, 0);
             }
             else
             {
